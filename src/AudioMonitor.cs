@@ -66,7 +66,7 @@ namespace LanleNia {
                 meter = (IAudioMeterInformation)o;
                 uint cap;
                 volume.QueryHardwareSupport(out cap);
-                hardwareVolume = (cap & 0x2) != 0;
+                hardwareVolume = (cap & 0x1) != 0;
                 deviceName = ReadName(device);
                 StartCapture();
             } catch {

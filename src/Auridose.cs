@@ -69,6 +69,8 @@ namespace LanleNia
     // Offline use: the last good lease is cached and keeps working until
     // its own expiry. Anything unsigned, foreign to this machine, or expired
     // means the app asks for a key.
+    internal enum LicenceState { Blocked, Trial, Licensed }
+
     internal class Licence
     {
         // Tests point the same code at a mock by setting AURIDOSE_LICENCE_API.

@@ -495,7 +495,7 @@ namespace LanleNia {
 
         private void UpdateKindVisibility() {
             Profile p = st.P;
-            bool wired = p.Kind == DeviceKind.Wired, wifi = p.Kind == DeviceKind.Wireless,
+            bool wired = p.Kind == DeviceKind.Jack, wifi = p.Kind == DeviceKind.Wireless,
                 spk = p.Kind == DeviceKind.Speaker;
 
             // Mise en page suspendue pendant les changements de visibilite.
@@ -897,7 +897,7 @@ namespace LanleNia {
 
             Profile p = st.P;
             Label eLabel = (Label)lElec.Tag;
-            if (p.Kind == DeviceKind.Wired) {
+            if (p.Kind == DeviceKind.Jack) {
                 eLabel.Text = "Électrique (0 dBFS) :";
                 // Tension aux ecouteurs a pleine echelle, volume Windows compris.
                 double emf = st.VoltsAtIem(st.SourceVrms) * Math.Pow(10, a.VolumeDb / 20.0);

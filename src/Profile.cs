@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 
 namespace LanleNia {
+    // Index order of the "Type d'appareil" combo: wired, wireless, speaker.
+    internal enum DeviceKind { Jack, Wireless, Speaker }
+
     /// <summary>
     /// Every field is written by Lines and read back by Set under the same key.
     /// </summary>

@@ -884,7 +884,7 @@ namespace LanleNia
             updTimer.Stop();
             // The seat is released only for an active licence. Network failures are ignored so
             // that exit always finishes saving the dose.
-            if (lic.State == LicenceState.Active)
+            if (lic.State == LicenceState.Licensed)
             {
                 try
                 {
