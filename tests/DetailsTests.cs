@@ -173,10 +173,13 @@ namespace LanleNia.Tests
                 Assert.Contains("Cette semaine : 2 h 00 (moy. 85 dB)", hist.Text);
                 Assert.Contains("30 derniers jours : 5 h 00 (moy. 83 dB)", hist.Text);
                 HistoryChart chart = F<HistoryChart>(f, "chart");
-                Ui.Find<RadioButton>(f, r => r.Text.StartsWith("Par semaine")).Checked = true;
-                Assert.True(chart.Weeks);
                 using (Bitmap b = new Bitmap(chart.Width, chart.Height))
+                {
                     chart.DrawToBitmap(b, new Rectangle(0, 0, chart.Width, chart.Height));
+                    Ui.Find<RadioButton>(f, r => r.Text.StartsWith("Par semaine")).Checked = true;
+                    Assert.True(chart.Weeks);
+                    chart.DrawToBitmap(b, new Rectangle(0, 0, chart.Width, chart.Height));
+                }
 
                 f.UpdateValues(Snap(dose, "usb"));
                 Assert.Equal("105.0 dB SPL", F<Label>(f, "lMax").Text);

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -72,10 +73,14 @@ namespace LanleNia.Tests
             {
                 using (new Vendor())
                 {
+                    // From the details window's button.
+                    Ui.MenuItem(app, "Détails et réglages").PerformClick();
+                    DetailsForm details = Ui.Field<DetailsForm>(app, "form");
                     Func<string> said = Ui.Answer(DialogResult.OK);
-                    Ui.MenuItem(app, "Rechercher une mise à jour").PerformClick();
+                    Ui.Find<Button>(details, b => b.Text == "Rechercher une mise à jour").PerformClick();
                     Assert.True(TestEnv.PumpUntil(() => said() != null, 10000));
                     Assert.Contains("Auridose est à jour (version 1.0).", said());
+                    Assert.Equal("1.0 — à jour", Ui.Field<Label>(details, "lVersion").Text);
                 }
                 using (new Vendor(Offered(), "1.1", "Corrections"))
                 {
@@ -115,6 +120,11 @@ namespace LanleNia.Tests
             Updater.WaitForPrevious(new[] { "--apres-maj", "999999" });
             Updater.WaitForPrevious(new[] { "--apres-maj" });
             Assert.True((DateTime.Now - t).TotalSeconds < 2);
+            using (Process previous = Process.Start("sleep", "1"))
+            {
+                Updater.WaitForPrevious(new[] { "--apres-maj", previous.Id.ToString() });
+                Assert.True(previous.HasExited);
+            }
         }
     }
 }
