@@ -42,13 +42,14 @@ namespace LanleNia
             try
             {
                 Directory.CreateDirectory(Dir);
+                DateTime now = DateTime.UtcNow;
                 StringBuilder s = new StringBuilder();
-                s.AppendLine("Date : " + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", Settings.Inv) + " UTC");
+                s.AppendLine("Date : " + now.ToString("yyyy-MM-dd HH:mm:ss", Settings.Inv) + " UTC");
                 s.AppendLine("Version : " + Licence.AppVersion);
                 s.AppendLine("Système : " + Environment.OSVersion);
                 s.AppendLine();
                 s.AppendLine(ex != null ? ex.ToString() : "exception inconnue");
-                File.WriteAllText(Path.Combine(Dir, "plantage-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff", Settings.Inv) + ".txt"), s.ToString());
+                File.WriteAllText(Path.Combine(Dir, "plantage-" + now.ToString("yyyyMMdd-HHmmss-fff", Settings.Inv) + ".txt"), s.ToString());
             }
             catch { }
         }
