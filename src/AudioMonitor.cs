@@ -105,10 +105,10 @@ namespace LanleNia {
                 else if (!isFloat && bits == 32) sampleFormat = 2;
                 else { Marshal.FreeCoTaskMem(pf); throw new NotSupportedException(); }
                 // Loopback
-                client.Initialize(0, 0x20000, 10000000, 0, pf, IntPtr.Zero);
-                // Freed only after Initialize has used the format. The unsupported branch frees it
-                // before throwing, because the catch does not.
-                Marshal.FreeCoTaskMem(pf);
+                // Freed once Initialize has used the format, even when it fails. The unsupported
+                // branch frees it before throwing, because the catch does not.
+                try { client.Initialize(0, 0x20000, 10000000, 0, pf, IntPtr.Zero); }
+                finally { Marshal.FreeCoTaskMem(pf); }
                 Guid cc = typeof(IAudioCaptureClient).GUID;
                 client.GetService(ref cc, out o);
                 capture = (IAudioCaptureClient)o;

@@ -57,6 +57,8 @@ namespace LanleNia
         public double RestLeftHours { get { return Math.Max(0, RestNeededSec - silentRun) / 3600.0; } }
 
         static string FilePath { get { return Path.Combine(Settings.Dir, "dose.ini"); } }
+        // Set by Load when dose.ini exists but could not be read: Save then leaves it as it is.
+        bool unreadable;
 
         // Référence de l'allocation hebdomadaire : 40 h à 80 dB(A), 75 en mode sensible.
         public double ReferenceDb { get { return Sensitive ? 75 : 80; } }
@@ -343,7 +345,7 @@ namespace LanleNia
                     }
                 }
             }
-            catch { }
+            catch { d.unreadable = true; }
             // Migration only applies when there are no buckets and the old day is still inside the
             // 7-day window.
             if (d.buckets.Count == 0 && dayDose > 0 && day > DateTime.Today - Window)
@@ -368,6 +370,7 @@ namespace LanleNia
 
         public void Save()
         {
+            if (unreadable) return;
             try
             {
                 // Expired buckets are removed so they are not written back.

@@ -34,6 +34,8 @@ namespace LanleNia
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanleNia"); }
         }
         static string FilePath { get { return Path.Combine(Dir, "config.ini"); } }
+        // Set by Load when config.ini exists but could not be read: Save then leaves it as it is.
+        bool unreadable;
 
         // Un profil porte ce nom-là (sauf celui-ci) ?
         public bool NameExists(string name, Profile except)
@@ -73,7 +75,7 @@ namespace LanleNia
                     }
                 }
             }
-            catch { }
+            catch { s.unreadable = true; }
             // A file with no profile section, or no file at all, still yields one profile built
             // from the top-level keys or from the defaults.
             if (s.Profiles.Count == 0) s.Profiles.Add(defaults);
@@ -84,6 +86,7 @@ namespace LanleNia
 
         public void Save()
         {
+            if (unreadable) return;
             try
             {
                 Directory.CreateDirectory(Dir);
