@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Web.Script.Serialization;
 
 namespace LanleNia {
     /// <summary>
