@@ -49,12 +49,12 @@ namespace LanleNia {
             onChanged = changed;
 
             Text = "Auridose — niveau d'écoute";
-            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             AutoScaleMode = AutoScaleMode.Font;
-            Font = new System.Drawing.Font("Segoe UI", 9f);
+            Font = new Font("Segoe UI", 9f);
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
@@ -78,7 +78,7 @@ namespace LanleNia {
             lVolume = Row(t, "Volume Windows :");
             lApps = Row(t, "Applications actives :");
             lMax = Row(t, "Niveau max possible :");
-            lMax.Font = new System.Drawing.Font(Font, FontStyle.Bold);
+            lMax.Font = new Font(Font, FontStyle.Bold);
             lLive = Row(t, "Niveau en direct (1 s) :");
             lAvg = Row(t, "Moyenne dernière minute de son :");
             lExpo = Row(t, "Écoute admise au niveau max :");
@@ -86,13 +86,13 @@ namespace LanleNia {
 
             Header(t, "Temps d'écoute par niveau (NIOSH : 85 dBA = 8 h, +3 dB = temps ÷ 2)");
             lLevelLeft = Row(t, "Temps restant à ce niveau :");
-            lLevelLeft.Font = new System.Drawing.Font(Font, FontStyle.Bold);
+            lLevelLeft.Font = new Font(Font, FontStyle.Bold);
             lLevelUsed = Row(t, "Temps d'écoute utilisé :");
             lRest = Row(t, "Repos (remise à zéro) :");
 
             Header(t, "Dose sonore — 7 jours glissants (OMS-UIT H.870)");
             lDose = Row(t, "Dose utilisée :");
-            lDose.Font = new System.Drawing.Font(Font, FontStyle.Bold);
+            lDose.Font = new Font(Font, FontStyle.Bold);
             lListen = Row(t, "Temps d'écoute sur 7 jours :");
             lRemain = Row(t, "Reste sur 7 jours à ce niveau :");
             lRecover = Row(t, "Marge retrouvée (en pause) :");
@@ -103,7 +103,7 @@ namespace LanleNia {
             // raise onChanged. The same order is used for cAutoUpdate and cCrash.
             cSensitive.Checked = dose.Sensitive;
             cSensitive.Text = "Mode sensible (enfants, acouphènes) : toutes les limites 5 dB plus basses";
-            cSensitive.MaximumSize = new System.Drawing.Size(470, 0);
+            cSensitive.MaximumSize = new Size(470, 0);
             cSensitive.CheckedChanged += delegate {
                 dose.Sensitive = cSensitive.Checked;
                 dose.UpdateWarnings(); dose.Save(); onChanged();
@@ -185,7 +185,7 @@ namespace LanleNia {
             t.RowCount++;
             cAuto = new CheckBox();
             cAuto.AutoSize = true;
-            cAuto.MaximumSize = new System.Drawing.Size(470, 0);
+            cAuto.MaximumSize = new Size(470, 0);
             cAuto.Margin = new Padding(3, 4, 3, 3);
             cAuto.CheckedChanged += delegate { ToggleAuto(); };
             t.Controls.Add(cAuto, 0, t.RowCount);
@@ -248,26 +248,26 @@ namespace LanleNia {
             cbKind = Combo(t, "Type d'appareil :", new string[] { "Casque / intra filaire", "Casque / intra sans fil (Bluetooth)", "Enceinte" });
 
             hWired = Header(t, "Écouteurs filaires");
-            nSens = Num(t, "Sensibilité (dB SPL / Vrms) :", new decimal(80), new decimal(140), 1);
-            nImp = Num(t, "Impédance (Ω) :", new decimal(1), new decimal(1000), 1);
+            nSens = Num(t, "Sensibilité (dB SPL / Vrms) :", 80, 140, 1);
+            nImp = Num(t, "Impédance (Ω) :", 1, 1000, 1);
             cAdapter = Check(t, "Adaptateur d'impédance 10 Ω branché");
 
             hSource = Header(t, "Source (DAC / carte son / dongle)");
-            nVrms = Num(t, "Tension max à 100 % (Vrms) :", new decimal(0.01), new decimal(20), 2);
-            nZout = Num(t, "Impédance de sortie (Ω) :", new decimal(0), new decimal(100), 1);
+            nVrms = Num(t, "Tension max à 100 % (Vrms) :", 0.01m, 20, 2);
+            nZout = Num(t, "Impédance de sortie (Ω) :", 0, 100, 1);
 
             hWireless = Header(t, "Sans fil (Bluetooth)");
-            nBtMax = Num(t, "Niveau max à 100 % (dB SPL) :", new decimal(40), new decimal(140), 1);
+            nBtMax = Num(t, "Niveau max à 100 % (dB SPL) :", 40, 140, 1);
 
             hSpeaker = Header(t, "Enceinte");
-            nSpkMax = Num(t, "Niveau max mesuré (dB SPL) :", new decimal(40), new decimal(140), 1);
-            nRef = Num(t, "… mesuré à une distance de (m) :", new decimal(0.1), new decimal(10), 2);
-            nRef.Increment = new decimal(0.1);
-            nDist = Num(t, "Ma distance de l'enceinte (m) :", new decimal(0.1), new decimal(50), 2);
-            nDist.Increment = new decimal(0.1);
+            nSpkMax = Num(t, "Niveau max mesuré (dB SPL) :", 40, 140, 1);
+            nRef = Num(t, "… mesuré à une distance de (m) :", 0.1m, 10, 2);
+            nRef.Increment = 0.1m;
+            nDist = Num(t, "Ma distance de l'enceinte (m) :", 0.1m, 50, 2);
+            nDist.Increment = 0.1m;
             cKnobLinked = Check(t, "Le volume de l'enceinte suit le volume Windows (Bluetooth, USB…)");
-            nKnobPos = Num(t, "Position du bouton de volume :", new decimal(0), new decimal(1000), 1);
-            nKnobMax = Num(t, "… sur une course totale de :", new decimal(1), new decimal(1000), 1);
+            nKnobPos = Num(t, "Position du bouton de volume :", 0, 1000, 1);
+            nKnobMax = Num(t, "… sur une course totale de :", 1, 1000, 1);
             // Index 0 means KnobLog true and index 1 means false (see LoadFields and Apply).
             cbKnobType = Combo(t, "Type de bouton :", new string[] { "Potentiomètre (progressif)", "Crans réguliers (numérique)" });
             cPost = Check(t, "Volume logiciel : le signal capté inclut déjà le volume");
@@ -294,7 +294,7 @@ namespace LanleNia {
             lHist = new Label();
             lHist.AutoSize = true;
             lHist.Margin = new Padding(3, 2, 3, 3);
-            lHist.MaximumSize = new System.Drawing.Size(600, 0);
+            lHist.MaximumSize = new Size(600, 0);
             histBar.Controls.Add(rDays);
             histBar.Controls.Add(rWeeks);
             t.Controls.Add(histBar, 0, t.RowCount);
@@ -303,7 +303,7 @@ namespace LanleNia {
             t.Controls.Add(lHist, 0, t.RowCount);
             t.SetColumnSpan(lHist, 2);
             t.RowCount++;
-            chart.Size = new System.Drawing.Size(600, 170);
+            chart.Size = new Size(600, 170);
             t.Controls.Add(chart, 0, t.RowCount);
             t.SetColumnSpan(chart, 2);
             t.RowCount++;
@@ -311,7 +311,7 @@ namespace LanleNia {
 
             Label note = new Label();
             note.AutoSize = true;
-            note.MaximumSize = new System.Drawing.Size(960, 0);
+            note.MaximumSize = new Size(960, 0);
             note.ForeColor = SystemColors.GrayText;
             note.Margin = new Padding(3, 10, 3, 3);
             note.Text = "Le niveau en direct et la dose sont mesurés sur le son réellement envoyé à la sortie (volume des applications compris), pondéré A comme en audiométrie. La dose ne compte que quand du son sort ; elle couvre les 7 derniers jours et chaque écoute en sort 7 jours plus tard (norme OMS-UIT H.870). Cette dose n'a pas de remise à zéro : même si l'audition semble récupérer, des lésions peuvent persister. Temps par niveau (NIOSH, 85 dBA pendant 8 h, temps divisé par 2 tous les +3 dB) : le compteur ne repart à zéro qu'après un silence continu de 16 h × la part utilisée (16 h après une limite atteinte). « Niveau max » = un son à pleine échelle au volume actuel, en tenant compte de l'application active la plus forte. Estimation calibrée à 1 kHz, à ±3 dB environ ; elle dépend de la tension réelle de votre source. Catalogue : mesures rtings.com (sensibilité à 1 V, niveau max en Bluetooth, niveau max des enceintes à 1 m). rtings ne publie pas l'impédance : 16 Ω (intra) ou 32 Ω (casque) par défaut. Enceintes : -6 dB à chaque doublement de distance (en plein air ; dans une pièce, le niveau baisse un peu moins). Bouton de volume : estimation selon sa position sur sa course totale.";
@@ -363,7 +363,7 @@ namespace LanleNia {
         private void RefreshUpdate() {
             var u = Updater.Current;
             lVersion.Text = u.StatusText;
-            lVersion.Font = new System.Drawing.Font(Font, u.Available.Length > 0 ? FontStyle.Bold : FontStyle.Regular);
+            lVersion.Font = new Font(Font, u.Available.Length > 0 ? FontStyle.Bold : FontStyle.Regular);
             bUpdate.Text = u.Busy ? "Patientez…" : u.Available.Length > 0 ? "Installer la " + u.Available + "…" : "Rechercher une mise à jour";
             bUpdate.Enabled = !u.Busy;
             // Resizing is done only when shown; FitToScreen also returns if the handle does not
@@ -417,7 +417,7 @@ namespace LanleNia {
             Label l = new Label();
             l.Text = text;
             l.AutoSize = true;
-            l.Font = new System.Drawing.Font("Segoe UI", 10f, FontStyle.Bold);
+            l.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
             // The first header of a column gets a smaller top margin.
             l.Margin = new Padding(3, t.RowCount == 0 ? 3 : 12, 3, 4);
             t.Controls.Add(l, 0, t.RowCount);
@@ -435,7 +435,7 @@ namespace LanleNia {
             v.Text = "—";
             v.AutoSize = true;
             v.Margin = new Padding(3, 4, 3, 4);
-            v.MaximumSize = new System.Drawing.Size(280, 0);
+            v.MaximumSize = new Size(280, 0);
             // Show() and the lRecover and lElec updates read this Tag as the caption label.
             v.Tag = l; // pour pouvoir masquer la ligne et son libelle ensemble
             t.Controls.Add(l, 0, t.RowCount);
@@ -453,7 +453,7 @@ namespace LanleNia {
             n.Minimum = min; n.Maximum = max; n.DecimalPlaces = dec;
             // Fields with two decimals step by 0.05 and others by 0.5. nRef and nDist override
             // this with 0.1.
-            n.Increment = dec >= 2 ? new decimal(0.05) : new decimal(0.5);
+            n.Increment = dec >= 2 ? 0.05m : 0.5m;
             n.Width = 90;
             n.ValueChanged += delegate { Apply(); };
             n.Tag = l; // libelle masque avec le controle
@@ -717,7 +717,7 @@ namespace LanleNia {
         private static string Prompt(IWin32Window owner, string title, string label, string initial) {
             using (Form f = new Form()) {
                 f.Text = title;
-                f.Font = new System.Drawing.Font("Segoe UI", 9f);
+                f.Font = new Font("Segoe UI", 9f);
                 f.FormBorderStyle = FormBorderStyle.FixedDialog;
                 f.MinimizeBox = f.MaximizeBox = false;
                 f.ShowInTaskbar = false;
