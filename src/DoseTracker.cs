@@ -267,7 +267,7 @@ namespace LanleNia
             Level = 0;
             LevelOver = LevelWarned80 = false;
             // l'historique des 7 derniers jours part avec la dose
-            int cut = DayKey(DateTime.Today.AddDays(-7));
+            int cut = DayKey(DateTime.Today - Window);
             List<int> drop = new List<int>();
             foreach (int k in Days.Keys)
                 if (k >= cut) drop.Add(k);
@@ -312,26 +312,26 @@ namespace LanleNia
                                 p = v.Split(';');
                                 // Lines whose fields are malformed are skipped, and the rest of
                                 // the file still loads.
-                                if (p.Length != 3 || !long.TryParse(p[0], System.Globalization.NumberStyles.Integer, Settings.Inv, out key) || !double.TryParse(p[1], System.Globalization.NumberStyles.Float, Settings.Inv, out t) || !double.TryParse(p[2], System.Globalization.NumberStyles.Float, Settings.Inv, out e)) continue;
-                                d.buckets[key] = new double[] { t, e };
+                                if (p.Length != 3 || !long.TryParse(p[0], NumberStyles.Integer, Settings.Inv, out key) || !double.TryParse(p[1], NumberStyles.Float, Settings.Inv, out e) || !double.TryParse(p[2], NumberStyles.Float, Settings.Inv, out t)) continue;
+                                d.buckets[key] = new double[] { e, t };
                                 break;
                             case "Sensitive": if (!bool.TryParse(v, out b)) continue; d.Sensitive = b; break;
                             case "Warned80": if (!bool.TryParse(v, out b)) continue; d.Warned80 = b; break;
                             case "Holding": if (!bool.TryParse(v, out b)) continue; d.Holding = b; break;
-                            case "PauseNeeded": if (!double.TryParse(v, System.Globalization.NumberStyles.Float, Settings.Inv, out t)) continue; d.PauseNeededSec = t; break;
-                            case "PauseDone": if (!double.TryParse(v, System.Globalization.NumberStyles.Float, Settings.Inv, out t)) continue; d.PauseDoneSec = t; break;
+                            case "PauseNeeded": if (!double.TryParse(v, NumberStyles.Float, Settings.Inv, out t)) continue; d.PauseNeededSec = t; break;
+                            case "PauseDone": if (!double.TryParse(v, NumberStyles.Float, Settings.Inv, out t)) continue; d.PauseDoneSec = t; break;
                             case "D":
                                 p = v.Split(';');
-                                if (p.Length != 3 || !int.TryParse(p[0], System.Globalization.NumberStyles.Integer, Settings.Inv, out dayKey) || !double.TryParse(p[1], System.Globalization.NumberStyles.Float, Settings.Inv, out t) || !double.TryParse(p[2], System.Globalization.NumberStyles.Float, Settings.Inv, out e)) continue;
-                                d.Days[dayKey] = new double[] { t, e };
+                                if (p.Length != 3 || !int.TryParse(p[0], NumberStyles.Integer, Settings.Inv, out dayKey) || !double.TryParse(p[1], NumberStyles.Float, Settings.Inv, out e) || !double.TryParse(p[2], NumberStyles.Float, Settings.Inv, out t)) continue;
+                                d.Days[dayKey] = new double[] { e, t };
                                 break;
                             // !(t >= 0) also rejects NaN.
-                            case "Level": if (!double.TryParse(v, System.Globalization.NumberStyles.Float, Settings.Inv, out t) || !(t >= 0)) continue; d.Level = t; break;
+                            case "Level": if (!double.TryParse(v, NumberStyles.Float, Settings.Inv, out t) || !(t >= 0)) continue; d.Level = t; break;
                             case "LevelOver": if (!bool.TryParse(v, out b)) continue; d.LevelOver = b; break;
                             case "LevelWarned80": if (!bool.TryParse(v, out b)) continue; d.LevelWarned80 = b; break;
-                            case "SilentRun": if (!double.TryParse(v, System.Globalization.NumberStyles.Float, Settings.Inv, out t) || !(t >= 0)) continue; d.silentRun = t; break;
+                            case "SilentRun": if (!double.TryParse(v, NumberStyles.Float, Settings.Inv, out t) || !(t >= 0)) continue; d.silentRun = t; break;
                             case "LastSeen":
-                                if (!long.TryParse(v, System.Globalization.NumberStyles.Integer, Settings.Inv, out seen)) continue;
+                                if (!long.TryParse(v, NumberStyles.Integer, Settings.Inv, out seen)) continue;
                                 // A timestamp in the future would produce a negative interval;
                                 // dropping it makes the next Tick start from zero.
                                 if (seen > DateTime.UtcNow.Ticks) continue; // horloge reculée : valeur ignorée
@@ -339,8 +339,8 @@ namespace LanleNia
                                 break;
                             // ancien format : dose du jour seulement
                             case "Day": { DateTime dt2; if (!DateTime.TryParseExact(v, "yyyy-MM-dd", Settings.Inv, DateTimeStyles.None, out dt2)) continue; day = dt2; break; }
-                            case "Dose": if (!double.TryParse(v, System.Globalization.NumberStyles.Float, Settings.Inv, out t)) continue; dayDose = t; break;
-                            case "ListenSeconds": if (double.TryParse(v, System.Globalization.NumberStyles.Float, Settings.Inv, out t)) dayListen = t; break;
+                            case "Dose": if (!double.TryParse(v, NumberStyles.Float, Settings.Inv, out t)) continue; dayDose = t; break;
+                            case "ListenSeconds": if (double.TryParse(v, NumberStyles.Float, Settings.Inv, out t)) dayListen = t; break;
                         }
                     }
                 }
