@@ -11,7 +11,7 @@ namespace LanleNia {
         public string Type;      // "intra" | "supra" | "enceinte"
         public string Brand;
         public string Model;
-        public double Sensitivity = double.NaN;   // dB/mW
+        public double Sensitivity = double.NaN;   // dB SPL / V
         public double BtMax = double.NaN;         // SPL ressenti à l'IEM en Bluetooth
         public double SpeakerMax = double.NaN;    // SPL max à 1 m (enceinte)
         public bool Wireless;

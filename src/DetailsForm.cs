@@ -764,8 +764,8 @@ namespace LanleNia {
             p.Adapter10 = cAdapter.Checked;
             p.SourceVrms = (double)nVrms.Value;
             p.SourceZout = (double)nZout.Value;
-            // The kind is read before line 702 updates it, so MaxSpl comes from the field matching
-            // the kind held when the edit was made.
+            // The kind is read before cbKind's choice is stored below, so MaxSpl comes from the
+            // field matching the kind held when the edit was made.
             p.MaxSpl = (double)(p.Kind == DeviceKind.Speaker ? nSpkMax.Value : nBtMax.Value);
             if (cbKind.SelectedIndex >= 0) p.Kind = (DeviceKind)cbKind.SelectedIndex;
             p.RefDistance = (double)nRef.Value;
@@ -798,7 +798,6 @@ namespace LanleNia {
                 }
             }
             if (!Visible) return;
-            // Totals are recomputed only on every 20th reading.
             if (++histTick % 20 == 0) UpdateHistory();  // les totaux ne sont recalcules qu'une fois sur 20
 
             DoseTracker dose = s.Dose;

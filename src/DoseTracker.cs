@@ -229,7 +229,7 @@ namespace LanleNia
             PauseDoneSec = 0;
             Holding = true;
         }
-        // Appelé à chaque seconde du moteur : vrai quand une pause vient de s'achever.
+        // Appelé à chaque tick du moteur (100 ms) : vrai quand une pause vient de s'achever.
         public bool Tick(bool playing)
         {
             // temps réel depuis le dernier tick : la session a pu dormir

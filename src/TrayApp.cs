@@ -488,8 +488,8 @@ namespace LanleNia
             else
             {
                 // Fallback when no capture data: the peak is treated as a sine amplitude, so mean
-                // power is peak squared over two. A peak of 1.0 gives 0.5, which line 461 doubles
-                // back to 1.0, so full scale reads as baseSpl exactly.
+                // power is peak squared over two. A peak of 1.0 gives 0.5, which the level below
+                // doubles back to 1.0, so full scale reads as baseSpl exactly.
                 power = state.Ok ? state.Peak * state.Peak / 2.0 : 0.0;
                 seconds = 0.1;
                 snap.Unit = "dB";
@@ -521,7 +521,8 @@ namespace LanleNia
             // The live window is written on every tick, silent or not. Zero energy with a nonzero
             // time pulls the live level down during silence rather than freezing it.
             liveE[liveIdx] = counted ? Math.Pow(10.0, spl / 10.0) * seconds : 0.0;
-            // Time is never zero, so the division at line 482 always has a positive denominator.
+            // Time is never zero, so the live level's division below always has a positive
+            // denominator.
             liveT[liveIdx] = seconds > 0.0 ? seconds : 0.1;
             liveIdx = (liveIdx + 1) % liveE.Length;
 
