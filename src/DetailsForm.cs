@@ -25,7 +25,7 @@ namespace LanleNia {
         private CheckBox cAdapter, cPost, cSensitive, cKnobLinked;
         private ComboBox cbKind, cbKnobType;
         private ComboBox cbBrand, cbModel;
-        private Label hKind, hWired, hSource, hWireless, hSpeaker;
+        private Label hWired, hSource, hWireless, hSpeaker;
         private Label lCatInfo;
         private Button bCreate, bApplyCat;
         private ComboBox cbProfile;
@@ -71,8 +71,7 @@ namespace LanleNia {
             outer.Controls.Add(meas, 0, 0);
             outer.Controls.Add(prof, 1, 0);
 
-            TableLayoutPanel t;
-            t = meas;
+            TableLayoutPanel t = meas;
             Header(t, "Mesure en cours");
             lDevice = Row(t, "Sortie audio :");
             lVolume = Row(t, "Volume Windows :");
@@ -242,7 +241,7 @@ namespace LanleNia {
             // UpdateCatalogButtons.
             FillModels();
 
-            hKind = Header(t, "Appareil");
+            Header(t, "Appareil");
             // Item order must match the DeviceKind values: LoadFields and Apply cast between the
             // index and the enum.
             cbKind = Combo(t, "Type d'appareil :", new string[] { "Casque / intra filaire", "Casque / intra sans fil (Bluetooth)", "Enceinte" });
@@ -492,7 +491,7 @@ namespace LanleNia {
 
         private void UpdateKindVisibility() {
             Profile p = st.P;
-            bool wired = p.Kind == DeviceKind.Jack, wifi = p.Kind == DeviceKind.Wireless,
+            bool wired = p.Kind == DeviceKind.Jack, wireless = p.Kind == DeviceKind.Wireless,
                 spk = p.Kind == DeviceKind.Speaker;
 
             // Mise en page suspendue pendant les changements de visibilite.
@@ -500,7 +499,7 @@ namespace LanleNia {
             Show(hWired, wired); Show(nSens, wired); Show(nImp, wired);
             Show(cAdapter, wired);
             Show(hSource, wired); Show(nVrms, wired); Show(nZout, wired);
-            Show(hWireless, wifi); Show(nBtMax, wifi);
+            Show(hWireless, wireless); Show(nBtMax, wireless);
             Show(hSpeaker, spk); Show(nSpkMax, spk); Show(nRef, spk); Show(nDist, spk);
             Show(cKnobLinked, spk);
             // Knob fields appear only for a speaker whose volume does not follow Windows.
@@ -896,11 +895,11 @@ namespace LanleNia {
             if (p.Kind == DeviceKind.Jack) {
                 eLabel.Text = "Électrique (0 dBFS) :";
                 // Tension aux ecouteurs a pleine echelle, volume Windows compris.
-                double emf = st.VoltsAtIem(st.SourceVrms) * Math.Pow(10, a.VolumeDb / 20.0);
+                double volts = st.VoltsAtIem(st.SourceVrms) * Math.Pow(10, a.VolumeDb / 20.0);
                 // Power is V²/R, in mW. For example, 0.1 V into 32 Ω gives 0.01/32·1000 ≈ 0.313
                 // mW.
-                double mw = emf * emf / st.Impedance * 1000.0;
-                lElec.Text = s.Silent ? "—" : string.Format("{0:0.0} mV  /  {1:0.000} mW aux écouteurs", emf * 1000.0, mw);
+                double mw = volts * volts / st.Impedance * 1000.0;
+                lElec.Text = s.Silent ? "—" : string.Format("{0:0.0} mV  /  {1:0.000} mW aux écouteurs", volts * 1000.0, mw);
             } else if (p.Kind == DeviceKind.Speaker) {
                 eLabel.Text = "Corrections enceinte :";
                 // Free-field distance loss, −20·log10(listen/ref). Listening at 2 m with a 1 m

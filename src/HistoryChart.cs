@@ -56,10 +56,10 @@ namespace LanleNia
             double max = weeks ? 4 : 1; // échelle minimale
             for (int i = 0; i < n; i++)
             {
-                double e2, s2;
-                dose.Sum(from[i], to[i], out e2, out s2);
-                exposure[i] = s2 / 3600.0;
-                mean[i] = DoseTracker.MeanDb(e2, s2);
+                double energy, seconds;
+                dose.Sum(from[i], to[i], out energy, out seconds);
+                exposure[i] = seconds / 3600.0;
+                mean[i] = DoseTracker.MeanDb(energy, seconds);
                 if (exposure[i] > max) max = exposure[i];
             }
             // Rounded up to whole hours so the scale label is a round value.
