@@ -158,7 +158,7 @@ namespace LanleNia
 
             bool afterUpdate = Array.IndexOf(args, "--apres-maj") >= 0;
             if (afterUpdate)
-                tray.ShowBalloonTip(6000, "Auridose est à jour", "Version 1.0 installée. Vos réglages et votre historique sont conservés.", ToolTipIcon.Info);
+                tray.ShowBalloonTip(6000, "Auridose est à jour", "Version " + Licence.AppVersion + " installée. Vos réglages et votre historique sont conservés.", ToolTipIcon.Info);
             else if (lic.State == LicenceState.Trial)
                 tray.ShowBalloonTip(6000, "Auridose — " + lic.Summary, "Entrez votre clé de licence à tout moment depuis le menu de l'icône.", ToolTipIcon.Info);
 
@@ -230,7 +230,7 @@ namespace LanleNia
             if (upd.Available.Length == 0)
             {
                 if (manual)
-                    MessageBox.Show("Auridose est à jour (version 1.0).", RunName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show("Auridose est à jour (version " + Licence.AppVersion + ").", RunName, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 return;
             }
             if (installWithoutAsking)
@@ -253,7 +253,7 @@ namespace LanleNia
             if (ask)
             {
                 string notes = upd.Notes.Length > 0 ? "\n\nNouveautés :\n" + upd.Notes : "";
-                if (MessageBox.Show("Auridose " + upd.Available + " est disponible (vous avez la 1.0)." + notes + "\n\nInstaller maintenant ? Auridose redémarrera tout seul ; vos réglages et votre historique sont conservés.",
+                if (MessageBox.Show("Auridose " + upd.Available + " est disponible (vous avez la " + Licence.AppVersion + ")." + notes + "\n\nInstaller maintenant ? Auridose redémarrera tout seul ; vos réglages et votre historique sont conservés.",
                         "Auridose — mise à jour", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                     return;
             }
@@ -659,25 +659,23 @@ namespace LanleNia
         private string LevelLine(Snapshot s)
         {
             double level = s.ExposureLevel;
-            string line;
             if (dose.LevelOver)
             {
-                line = s.Playing
+                return s.Playing
                     ? string.Format("PAUSE ! {0} sans son à faire", Fmt.Long(dose.RestNeededSec / 3600.0))
                     : string.Format("PAUSE : encore {0} sans son", Fmt.Long(dose.RestLeftHours));
             }
             else if (double.IsNaN(level))
             {
-                line = string.Format("Temps d'écoute utilisé : {0:0} %", dose.Level * 100.0);
+                return string.Format("Temps d'écoute utilisé : {0:0} %", dose.Level * 100.0);
             }
             else
             {
                 double remaining = dose.LevelRemainingHours(level);
-                line = remaining >= 24.0
+                return remaining >= 24.0
                     ? string.Format("À {0:0} dB : pas de limite", level)
                     : string.Format("À {0:0} dB : reste {1}", level, Fmt.Long(remaining));
             }
-            return line;
         }
 
         private string WeekLine()
